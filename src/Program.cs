@@ -39,7 +39,7 @@ namespace LoLPing
         };
 		int[] alertOptions = new int[] { 50, 100, 150, 200, 250, 300, 400, 500 };
 		int[] alertEveryOptions = new int[] { 1, 2, 3, 4, 5 };
-		RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+		RegistryKey rk = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
 		
 		public Program()
 		{
