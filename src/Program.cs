@@ -44,6 +44,11 @@ namespace LoLPing
 		public Program()
 		{
 			MySettings.Load();
+			// A line named after a region replaces its addresses, e.g. NA-server=127.0.0.1,127.0.0.2
+			foreach(string region in serverOptions.Keys.ToArray()){
+				if(MySettings.Settings.ContainsKey(region))
+					serverOptions[region] = MySettings.Settings[region].Split(',');
+			}
 			tray = new NotifyIcon();
 			tray.Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
 			
