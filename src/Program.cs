@@ -40,6 +40,7 @@ namespace LoLPing
 		int[] alertOptions = new int[] { 50, 100, 150, 200, 250, 300, 400, 500 };
 		int[] alertEveryOptions = new int[] { 1, 2, 3, 4, 5 };
 		RegistryKey rk = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
+		static SynchronizationContext uiContext;
 		
 		public Program()
 		{
@@ -49,6 +50,7 @@ namespace LoLPing
 				if(MySettings.Settings.ContainsKey(region))
 					serverOptions[region] = MySettings.Settings[region].Split(',');
 			}
+			uiContext = SynchronizationContext.Current;
 			tray = new NotifyIcon();
 			tray.Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
 			
@@ -255,7 +257,8 @@ namespace LoLPing
 		}
 
 		static void showBalloon(string txt){
-			tray.ShowBalloonTip(2000, "LoLPing", txt, ToolTipIcon.None);
+			// Shown on the UI thread; a balloon raised on a ping thread never appears under Mono.
+			uiContext.Post(_ => tray.ShowBalloonTip(2000, "LoLPing", txt, ToolTipIcon.None), null);
 		}
 		
 		void setAlert(object sender, EventArgs e)
