@@ -138,7 +138,6 @@ namespace LoLPing
 			// Left click only; the right button opens the context menu instead.
 			if( (e.Button == MouseButtons.Left && pingNowThread == null) || (e.Button == MouseButtons.Left && pingNowThread.ThreadState != ThreadState.Running))
 			{
-				autoCheck = new Thread(new ThreadStart(checkPing));
 				pingNowThread = new Thread(new ThreadStart(pingNow));
 				pingNowThread.Start();
 			}
