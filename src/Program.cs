@@ -108,7 +108,8 @@ namespace LoLPing
 			tray.Visible = true;
 			
 			autoCheck = new Thread(new ThreadStart(checkPing));
-			autoCheck.Start();
+			if(!hideAutomatedAlerts)
+				autoCheck.Start();
 			
 			tray.ShowBalloonTip(3000, "LoLPing", "LoLPing is now running", ToolTipIcon.None);
 		}
