@@ -219,10 +219,8 @@ namespace LoLPing
 					}
 					else{
 						// pingQuality counts down while lagging, so the modulo decides how often
-						// the detail balloon repeats. Example: with AlertEvery 1 every value gives
-						// remainder 0, so only firstRun can show it here; C# keeps the sign of the
-						// dividend, so negative counts give a remainder of 0 or below.
-						if((pingQuality % int.Parse(MySettings.Settings["AlertEvery"]) == 1 && pr.Where(x => x.RoundtripTime > maxPing - 50).Count() > 3) || firstRun){
+						// the detail balloon repeats: every AlertEvery-th lagging round.
+						if((pingQuality % int.Parse(MySettings.Settings["AlertEvery"]) == 0 && pr.Where(x => x.RoundtripTime > maxPing - 50).Count() > 3) || firstRun){
 							decimal averagePing = Math.Round((decimal)(pr.Sum(x => x.RoundtripTime))/pr.Length);
 							int pingFails = pr.Where(x => x.Status != IPStatus.Success).Count();
 							showBalloon("Your ping to the " + currentServer + " is:" + Environment.NewLine + "Average:  " + averagePing + "ms" + Environment.NewLine + "Max:         " + maxPing + "ms" + Environment.NewLine + "Number of failed pings: " + pingFails);
