@@ -96,7 +96,7 @@ namespace LoLPing.Tests
 		int balloonCount(){
 			lock(app.Balloons) return app.Balloons.Count;
 		}
-		// The first balloon shown on the UI thread since the count from that starts so.
+		// Waits up to 10 s for a balloon, past the first from, shown on the UI thread with text that starts so.
 		string balloon(int from, string start){
 			for(int i = 0; i < 500; i++){
 				lock(app.Balloons){
