@@ -158,7 +158,13 @@ namespace LoLPing
 			int count = 0;
 			foreach(string ip in serverOptions[currentServer]){
 				for(int i = 0; i < pingTime; i++){
-					pr[count] = pingSender.Send (ip, 1000, buffer, pingOptions);
+					// Without a connection Send throws; the slot then stays null and counts as failed.
+					try{
+						pr[count] = pingSender.Send (ip, 1000, buffer, pingOptions);
+					}
+					catch(PingException){
+						//ignore that there is no connection to ping
+					}
 					count++;
 				}
 			}
@@ -166,12 +172,12 @@ namespace LoLPing
 			
 			// Shows figures only when at least one reply succeeded; maxPing below uses Last(),
 			// which would throw on an empty sequence.
-			if(pr.Where(x => x.Status == IPStatus.Success).Count() != 0){//if not all "sent" packages timed out
+			if(pr.Where(x => x?.Status == IPStatus.Success).Count() != 0){//if not all "sent" packages timed out
 				// The average divides by every reply, failed ones included, so timeouts pull it
 				// down. Example: 27 addresses times 3 pings gives 81 replies.
-				decimal averagePing = Math.Round((decimal)(pr.Sum(x => x.RoundtripTime))/pr.Length);
-				long maxPing = pr.Where(x => x.Status == IPStatus.Success).OrderBy(x => x.RoundtripTime).Last().RoundtripTime;
-				int pingFails = pr.Where(x => x.Status != IPStatus.Success).Count();
+				decimal averagePing = Math.Round((decimal)(pr.Sum(x => x?.RoundtripTime))/pr.Length);
+				long maxPing = pr.Where(x => x?.Status == IPStatus.Success).OrderBy(x => x.RoundtripTime).Last().RoundtripTime;
+				int pingFails = pr.Where(x => x?.Status != IPStatus.Success).Count();
 			
 				
 				showBalloon("Your ping to the " + currentServer + " is:" + Environment.NewLine + "Average:  " + averagePing + "ms" + Environment.NewLine + "Max:         " + maxPing + "ms" + Environment.NewLine + "Number of failed pings: " + pingFails);
@@ -197,7 +203,7 @@ namespace LoLPing
 				int count = 0;
 				foreach(string ip in serverOptions[currentServer]){
 					for(int i = 0; i < pingTime; i++){
-						// Without a connection Send throws; the slot then stays null.
+						// Without a connection Send throws; the slot then stays null and counts as failed.
 						try{
 							pr[count] = pingSender.Send (ip, 1000, buffer, pingOptions);
 						}
@@ -209,20 +215,19 @@ namespace LoLPing
 				}
 				// LastOrDefault gives 0 when nothing succeeded, so the high-ping test then rests
 				// on the failed-reply count alone.
-				long maxPing = pr.Where(x => x.Status == IPStatus.Success).OrderBy(x => x.RoundtripTime).Select(x => x.RoundtripTime).LastOrDefault();
+				long maxPing = pr.Where(x => x?.Status == IPStatus.Success).OrderBy(x => x.RoundtripTime).Select(x => x.RoundtripTime).LastOrDefault();
 				// Alerts when more than three replies are within 50 ms of the highest successful
-				// round trip and that peak exceeds the Alert setting, or when any reply failed. A
-				// reply left null by a caught PingException makes these lambdas throw on x.Status.
-				if(pr.Where(x => x.RoundtripTime > maxPing - 50).Count() > 3 && maxPing > int.Parse(MySettings.Settings["Alert"]) || pr.Where(x => x.Status != IPStatus.Success).Count() > 0){//print balloon if high ping
-					if(pr.Where(x => x.Status != IPStatus.Success).Count() == pr.Count()){//if all "sent" packages timed out
+				// round trip and that peak exceeds the Alert setting, or when any reply failed.
+				if(pr.Where(x => x?.RoundtripTime > maxPing - 50).Count() > 3 && maxPing > int.Parse(MySettings.Settings["Alert"]) || pr.Where(x => x?.Status != IPStatus.Success).Count() > 0){//print balloon if high ping
+					if(pr.Where(x => x?.Status != IPStatus.Success).Count() == pr.Count()){//if all "sent" packages timed out
 						showBalloon("Connection timed out " + Environment.NewLine + "Failed to ping the " + currentServer);
 					}
 					else{
 						// pingQuality counts down while lagging, so the modulo decides how often
 						// the detail balloon repeats: every AlertEvery-th lagging round.
-						if((pingQuality % int.Parse(MySettings.Settings["AlertEvery"]) == 0 && pr.Where(x => x.RoundtripTime > maxPing - 50).Count() > 3) || firstRun){
-							decimal averagePing = Math.Round((decimal)(pr.Sum(x => x.RoundtripTime))/pr.Length);
-							int pingFails = pr.Where(x => x.Status != IPStatus.Success).Count();
+						if((pingQuality % int.Parse(MySettings.Settings["AlertEvery"]) == 0 && pr.Where(x => x?.RoundtripTime > maxPing - 50).Count() > 3) || firstRun){
+							decimal averagePing = Math.Round((decimal)(pr.Sum(x => x?.RoundtripTime))/pr.Length);
+							int pingFails = pr.Where(x => x?.Status != IPStatus.Success).Count();
 							showBalloon("Your ping to the " + currentServer + " is:" + Environment.NewLine + "Average:  " + averagePing + "ms" + Environment.NewLine + "Max:         " + maxPing + "ms" + Environment.NewLine + "Number of failed pings: " + pingFails);
 						}
 					}
