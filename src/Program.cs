@@ -173,9 +173,8 @@ namespace LoLPing
 			// Shows figures only when at least one reply succeeded; maxPing below uses Last(),
 			// which would throw on an empty sequence.
 			if(pr.Where(x => x?.Status == IPStatus.Success).Count() != 0){//if not all "sent" packages timed out
-				// The average divides by every reply, failed ones included, so timeouts pull it
-				// down. Example: 27 addresses times 3 pings gives 81 replies.
-				decimal averagePing = Math.Round((decimal)(pr.Sum(x => x?.RoundtripTime))/pr.Length);
+				// The average divides by the successful replies alone; a failed one reports 0 ms.
+				decimal averagePing = Math.Round((decimal)(pr.Sum(x => x?.RoundtripTime))/pr.Where(x => x?.Status == IPStatus.Success).Count());
 				long maxPing = pr.Where(x => x?.Status == IPStatus.Success).OrderBy(x => x.RoundtripTime).Last().RoundtripTime;
 				int pingFails = pr.Where(x => x?.Status != IPStatus.Success).Count();
 			
@@ -226,7 +225,7 @@ namespace LoLPing
 						// pingQuality counts down while lagging, so the modulo decides how often
 						// the detail balloon repeats: every AlertEvery-th lagging round.
 						if((pingQuality % int.Parse(MySettings.Settings["AlertEvery"]) == 0 && pr.Where(x => x?.RoundtripTime > maxPing - 50).Count() > 3) || firstRun){
-							decimal averagePing = Math.Round((decimal)(pr.Sum(x => x?.RoundtripTime))/pr.Length);
+							decimal averagePing = Math.Round((decimal)(pr.Sum(x => x?.RoundtripTime))/pr.Where(x => x?.Status == IPStatus.Success).Count());
 							int pingFails = pr.Where(x => x?.Status != IPStatus.Success).Count();
 							showBalloon("Your ping to the " + currentServer + " is:" + Environment.NewLine + "Average:  " + averagePing + "ms" + Environment.NewLine + "Max:         " + maxPing + "ms" + Environment.NewLine + "Number of failed pings: " + pingFails);
 						}
