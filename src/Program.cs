@@ -212,6 +212,7 @@ namespace LoLPing
 						count++;
 					}
 				}
+				pingSender.Dispose();
 				// LastOrDefault gives 0 when nothing succeeded, so the high-ping test then rests
 				// on the failed-reply count alone.
 				long maxPing = pr.Where(x => x?.Status == IPStatus.Success).OrderBy(x => x.RoundtripTime).Select(x => x.RoundtripTime).LastOrDefault();
