@@ -233,7 +233,7 @@ namespace LoLPing
 					}
 					// Each lagging round pushes the counter further below zero, toward the
 					// stable-again threshold.
-					pingQuality--;
+					Interlocked.Decrement(ref pingQuality);
 				}
 				else{
 					// Fires only after the counter had gone below -3, so a stable reading follows
@@ -248,7 +248,7 @@ namespace LoLPing
 					}
 					
 					// Stable rounds move the counter back toward and above zero.
-					pingQuality++;
+					Interlocked.Increment(ref pingQuality);
 				}
 				firstRun = false;
 				
