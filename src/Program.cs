@@ -285,7 +285,7 @@ namespace LoLPing
 			}
 			item.Checked = true;
 			// The menu text is "N min"; only N is stored so int.Parse can read it back.
-			MySettings.Settings["AlertEvery"] = item.Text.Split(' ').ToArray()[0];
+			MySettings.Settings["AlertEvery"] = item.Text.Split(' ')[0];
 			MySettings.Save();
 		}
 		
@@ -325,7 +325,7 @@ namespace LoLPing
 			runWithWindows = runWithWindows ? false : true;
 			if(runWithWindows){
 				// Quoted so a path with spaces starts correctly at login.
-				rk.SetValue("LoLPing", "\"" + Application.ExecutablePath.ToString() + "\"");
+				rk.SetValue("LoLPing", "\"" + Application.ExecutablePath + "\"");
 			}
 			else{
 				rk.DeleteValue("LoLPing");
@@ -378,7 +378,7 @@ namespace LoLPing
 				string[] keys = Settings.Keys.ToArray();
 				string[] values = Settings.Values.ToArray();
 				for(int i = 0; i < Settings.Count; i++){
-					sw.WriteLine(keys[i] + "=" + values[i].ToString());
+					sw.WriteLine(keys[i] + "=" + values[i]);
 				}
 			}
 		}
