@@ -359,7 +359,7 @@ namespace LoLPing
 		
 		public static void Load()
 		{
-			using(StreamReader sr = new StreamReader(@AppDomain.CurrentDomain.BaseDirectory + settingsFilePath))
+			using(StreamReader sr = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + settingsFilePath))
 			{
 				string line;
 				while((line = sr.ReadLine()) != null){
@@ -373,7 +373,7 @@ namespace LoLPing
 		public static void Save()
 		{
 			// Overwrites the whole file with the current dictionary.
-			using(StreamWriter sw = new StreamWriter(@AppDomain.CurrentDomain.BaseDirectory + settingsFilePath))
+			using(StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + settingsFilePath))
 			{
 				string[] keys = Settings.Keys.ToArray();
 				string[] values = Settings.Values.ToArray();
